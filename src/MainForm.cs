@@ -41,7 +41,7 @@ namespace ListEditor
         string storageError;
         int untitledCounter;
         string statsText = "";
-        readonly UpdateService updates = new UpdateService();
+        readonly UpdateService updates;
         readonly Timer updateTimer = new Timer { Interval = 3600000 };
         readonly ToolStripMenuItem updateNotice = new ToolStripMenuItem { Alignment = ToolStripItemAlignment.Right, Visible = false };
         ListRelease availableRelease;
@@ -55,6 +55,7 @@ namespace ListEditor
         {
             dataRoot = storage;
             initialPaths = paths;
+            updates = new UpdateService(new System.Net.Http.HttpClient(), Path.Combine(dataRoot, "update-state.json"), () => DateTime.Now);
             try
             {
                 Directory.CreateDirectory(dataRoot);
