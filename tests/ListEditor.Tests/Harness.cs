@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ListEditor.Tests {
+    /// <summary>
+    /// Runs MainForm on a Data folder of its own and answers every dialog it opens: Answer picks the
+    /// result (and may fill the dialog first), Messages keeps each dialog's title and text.
+    /// </summary>
+    sealed class Harness : IDisposable {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "list-test-" + Guid.NewGuid().ToString("N"));
+        public string Data { get { return Path.Combine(Root, "Data"); } }
+        public readonly List<string> Messages = new List<string>();
+        public Func<Form, DialogResult> Answer = dialog => DialogResult.OK;
+        public MainForm Form;
+        readonly System.Windows.Forms.Timer watcher = new System.Windows.Forms.Timer { Interval = 40 };
+
+        public Harness() {
+            Directory.CreateDirectory(Data);
+            // A check made a minute ago keeps the start-up update check in its cache, off the network.
+            System.IO.File.WriteAllText(Path.Combine(Data, "update-state.json"), "{\"attemptedUtc\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
+            watcher.Tick += delegate {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().ToArray())
+                    if (dialog != Form && dialog.Visible && dialog.Modal && dialog.DialogResult == DialogResult.None) {
+                        Messages.Add(dialog.Text + "\n" + string.Join("\n", Texts(dialog)));
+                        dialog.DialogResult = Answer(dialog);
+                    }
+            };
+            watcher.Start();
+        }
+        static IEnumerable<string> Texts(Control parent) { foreach (Control c in parent.Controls) { if (c is PlainTextBox || c is Label) yield return c.Text; foreach (string text in Texts(c)) yield return text; } }
+        public string File(string name, byte[] bytes) { string path = Path.Combine(Root, name); System.IO.File.WriteAllBytes(path, bytes); return path; }
+        public MainForm Start(params string[] files) { Form = new MainForm(Data, files); Form.Show(); Pump(); return Form; }
+        public MainForm Restart() { Close(); Messages.Clear(); return Start(); }
+        public void Close() { if (Form != null && !Form.IsDisposed) { Form.Close(); Pump(); Form.Dispose(); } }
+        public void Pump(int milliseconds = 300) { DateTime until = DateTime.Now.AddMilliseconds(milliseconds); while (DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(5); } }
+        public ToolStripMenuItem Menu(params string[] path) {
+            ToolStripItemCollection items = Form.MainMenuStrip.Items; ToolStripMenuItem item = null;
+            foreach (string name in path) { item = items.OfType<ToolStripMenuItem>().First(i => i.Text == name); items = item.DropDownItems; }
+            return item;
+        }
+        public void Click(params string[] path) { Menu(path).PerformClick(); Pump(100); }
+        public static T Find<T>(Control parent, Func<T, bool> match) where T : Control { foreach (Control c in parent.Controls) { T hit = c as T; if (hit != null && match(hit)) return hit; hit = Find(c, match); if (hit != null) return hit; } return null; }
+        public PlainTextBox Editor { get { return Form.ActiveDocument.Editor; } }
+        public void Dispose() { watcher.Dispose(); Close(); try { Directory.Delete(Root, true); } catch { } }
+    }
+}
