@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -21,6 +22,12 @@ namespace ListEditor.Tests {
         public MainForm Form;
         readonly System.Windows.Forms.Timer watcher = new System.Windows.Forms.Timer { Interval = 40 };
 
+        /// <summary>
+        /// Like Program, an exception in an event handler is reported, not ended with Application.Exit.
+        /// </summary>
+        static Harness() { Application.ThreadException += (sender, e) => Errors.Add(e.Exception); }
+        public static readonly List<Exception> Errors = new List<Exception>();
+
         public Harness() {
             Directory.CreateDirectory(Data);
             // A check made a minute ago keeps the start-up update check in its cache, off the network.
@@ -38,7 +45,19 @@ namespace ListEditor.Tests {
         public string File(string name, byte[] bytes) { string path = Path.Combine(Root, name); System.IO.File.WriteAllBytes(path, bytes); return path; }
         public MainForm Start(params string[] files) { Form = new MainForm(Data, files); Form.Show(); Pump(); return Form; }
         public MainForm Restart() { Close(); Messages.Clear(); return Start(); }
-        public void Close() { if (Form != null && !Form.IsDisposed) { Form.Close(); Pump(); Form.Dispose(); } }
+        /// <summary>
+        /// Closes the window as a person would, declining to save what is unsaved.
+        /// </summary>
+        public void Close() { if (Form != null && !Form.IsDisposed) { Answer = dialog => DialogResult.No; Form.Close(); Pump(); Form.Dispose(); } Answer = dialog => DialogResult.OK; }
+        /// <summary>
+        /// Ends the window the way a killed process does: no prompt, and nothing more written to Data.
+        /// </summary>
+        public void Crash() {
+            foreach (FieldInfo field in typeof(MainForm).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer))) ((System.Windows.Forms.Timer)field.GetValue(Form)).Stop();
+            typeof(MainForm).GetField("closing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, true);
+            Form.Dispose();
+            Form = null;
+        }
         public void Pump(int milliseconds = 300) { DateTime until = DateTime.Now.AddMilliseconds(milliseconds); while (DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(5); } }
         public ToolStripMenuItem Menu(params string[] path) {
             ToolStripItemCollection items = Form.MainMenuStrip.Items; ToolStripMenuItem item = null;
@@ -48,6 +67,6 @@ namespace ListEditor.Tests {
         public void Click(params string[] path) { Menu(path).PerformClick(); Pump(100); }
         public static T Find<T>(Control parent, Func<T, bool> match) where T : Control { foreach (Control c in parent.Controls) { T hit = c as T; if (hit != null && match(hit)) return hit; hit = Find(c, match); if (hit != null) return hit; } return null; }
         public PlainTextBox Editor { get { return Form.ActiveDocument.Editor; } }
-        public void Dispose() { watcher.Dispose(); Close(); try { Directory.Delete(Root, true); } catch { } }
+        public void Dispose() { Close(); watcher.Dispose(); try { Directory.Delete(Root, true); } catch { } Exception[] errors = Errors.ToArray(); Errors.Clear(); if (errors.Length > 0) throw new AggregateException(errors); }
     }
 }
