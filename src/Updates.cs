@@ -131,8 +131,9 @@ namespace ListEditor {
             Put(root, Capabilities, "ApplicationDescription", "Лист — текстовый редактор от Pellatec Studio. Вкладки, поиск и восстановление черновиков.");
             Put(root, Capabilities, "ApplicationIcon", icon);
             // An empty value of kind None adds the ProgId to "Open with" without changing the
-            // extension's default handler.
-            foreach (string extension in Extensions) { Put(root, Capabilities + "\\FileAssociations", extension, ProgId); using (RegistryKey open = root.CreateSubKey(classes + extension + "\\OpenWithProgids")) open.SetValue(ProgId, new byte[0], RegistryValueKind.None); }
+            // extension's default handler. Mono's registry has no kind None, so there the empty
+            // value is binary.
+            foreach (string extension in Extensions) { Put(root, Capabilities + "\\FileAssociations", extension, ProgId); using (RegistryKey open = root.CreateSubKey(classes + extension + "\\OpenWithProgids")) open.SetValue(ProgId, new byte[0], Type.GetType("Mono.Runtime") == null ? RegistryValueKind.None : RegistryValueKind.Binary); }
             Put(root, "Software\\RegisteredApplications", App, Capabilities);
         }
         public static bool EnsureNewTextFile(RegistryKey root) {

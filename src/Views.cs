@@ -14,6 +14,10 @@ public sealed class Palette{
 public class DarkForm:Form{
  public DarkForm(){Palette p=Palette.Create(true);BackColor=p.Surface;ForeColor=p.Fore;Font=new Font("Segoe UI",11f);MaximizeBox=false;MinimizeBox=false;StartPosition=FormStartPosition.CenterParent;}
  protected override void OnHandleCreated(EventArgs e){base.OnHandleCreated(e);NativeTheme.Window(this);}
+ /// <summary>
+ /// Mono sizes an AutoSize form without its MinimumSize; this holds the form to it, as Windows does.
+ /// </summary>
+ protected override void SetBoundsCore(int x,int y,int width,int height,BoundsSpecified specified){base.SetBoundsCore(x,y,Math.Max(width,MinimumSize.Width),Math.Max(height,MinimumSize.Height),specified);}
  public static Button Button(string text,DialogResult result){Button button=new Button(){Text=text,DialogResult=result,Size=new Size(140,44),FlatStyle=FlatStyle.Flat,UseVisualStyleBackColor=false};Tint(button,Palette.Create(true));return button;}
  public static void Style(Form form){Style(form.Controls,Palette.Create(true));}
  static void Style(Control.ControlCollection controls,Palette p){foreach(Control c in controls){if(c is TextBoxBase||c is ComboBox||c is NumericUpDown||c is ListBox){c.BackColor=p.Canvas;c.ForeColor=p.Fore;}if(c is ComboBox)((ComboBox)c).FlatStyle=FlatStyle.Flat;if(c is Button)Tint((Button)c,p);Style(c.Controls,p);}}

@@ -11,8 +11,8 @@ using Xunit;
 
 namespace ListEditor.Tests {
     /// <summary>
-    /// Runs MainForm on a Data folder of its own and answers every dialog it opens: Answer picks the
-    /// result (and may fill the dialog first), Messages keeps each dialog's title and text.
+    /// Runs MainForm on a Data folder of its own and answers the dialog on top: Answer picks the result
+    /// (and may fill the dialog first; None leaves it open), Messages keeps each dialog's title and text.
     /// </summary>
     sealed class Harness : IDisposable {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "list-test-" + Guid.NewGuid().ToString("N"));
@@ -33,11 +33,11 @@ namespace ListEditor.Tests {
             // A check made a minute ago keeps the start-up update check in its cache, off the network.
             System.IO.File.WriteAllText(Path.Combine(Data, "update-state.json"), "{\"attemptedUtc\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
             watcher.Tick += delegate {
-                foreach (Form dialog in Application.OpenForms.Cast<Form>().ToArray())
-                    if (dialog != Form && dialog.Visible && dialog.Modal && dialog.DialogResult == DialogResult.None) {
-                        Messages.Add(dialog.Text + "\n" + string.Join("\n", Texts(dialog)));
-                        dialog.DialogResult = Answer(dialog);
-                    }
+                Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Form && f.Visible && f.Modal);
+                if (dialog != null && dialog.DialogResult == DialogResult.None) {
+                    Messages.Add(dialog.Text + "\n" + string.Join("\n", Texts(dialog)));
+                    dialog.DialogResult = Answer(dialog);
+                }
             };
             watcher.Start();
         }
