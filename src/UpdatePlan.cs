@@ -34,7 +34,13 @@ namespace ListEditor {
         public string sha256;
         public Dictionary<string, string[]> notes;
         public bool IsNewer { get { return UpdateService.NormalizeVersion(version) > UpdateService.CurrentVersion; } }
-        public string[] Notes(string language) { string[] lines; return notes != null && notes.TryGetValue(language, out lines) ? lines : new string[0]; }
+    }
+    /// <summary>
+    /// Notes is an extension, not a member of ListRelease: Mono's JavaScriptSerializer matches names
+    /// without case and would take a Notes method for the notes field, leaving the notes unread.
+    /// </summary>
+    public static class ListReleaseNotes {
+        public static string[] Notes(this ListRelease release, string language) { string[] lines; return release.notes != null && release.notes.TryGetValue(language, out lines) ? lines : new string[0]; }
     }
     public sealed class ListUpdateResult {
         public ListRelease Release;
@@ -104,7 +110,8 @@ namespace ListEditor {
         public static void Apply(string stage) {
             try {
                 UpdatePlan plan = new Web.JavaScriptSerializer().Deserialize<UpdatePlan>(File.ReadAllText(Path.Combine(stage, "plan.json")));
-                try { using (Process parent = Process.GetProcessById(plan.Parent)) parent.WaitForExit(); } catch (ArgumentException) { }
+                // Polled, since Mono's WaitForExit returns at once for a process it didn't start.
+                try { using (Process parent = Process.GetProcessById(plan.Parent)) while (!parent.HasExited) Thread.Sleep(200); } catch (ArgumentException) { }
                 if (!File.Exists(Path.Combine(stage, "go"))) return;
                 string update = Path.Combine(stage, Executable), next = plan.Target + ".next";
                 if (Hash(plan.Target) == plan.OriginalHash && Hash(update) == plan.NewHash) {

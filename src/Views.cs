@@ -15,6 +15,11 @@ public class DarkForm:Form{
  public DarkForm(){Palette p=Palette.Create(true);BackColor=p.Surface;ForeColor=p.Fore;Font=new Font("Segoe UI",11f);MaximizeBox=false;MinimizeBox=false;StartPosition=FormStartPosition.CenterParent;}
  protected override void OnHandleCreated(EventArgs e){base.OnHandleCreated(e);NativeTheme.Window(this);}
  /// <summary>
+ /// Mono ignores Close() on a disabled form, which Windows closes; MainForm disables itself before it
+ /// closes for an update. A form that owns an open dialog stays as it is.
+ /// </summary>
+ protected override void WndProc(ref Message m){if(m.Msg==0x10&&!Enabled&&OwnedForms.Length==0)Enabled=true;base.WndProc(ref m);}
+ /// <summary>
  /// Mono sizes an AutoSize form without its MinimumSize; this holds the form to it, as Windows does.
  /// </summary>
  protected override void SetBoundsCore(int x,int y,int width,int height,BoundsSpecified specified){base.SetBoundsCore(x,y,Math.Max(width,MinimumSize.Width),Math.Max(height,MinimumSize.Height),specified);}

@@ -11,5 +11,5 @@ openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=List test CA" -key
 openssl req -newkey rsa:2048 -nodes -subj "/CN=pellatecstudio.com" -keyout server.key -out server.csr 2>/dev/null
 printf 'subjectAltName=DNS:pellatecstudio.com\n' > san.ext
 openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 30 -extfile san.ext -out server.crt 2>/dev/null
-cert-sync --quiet --user ca.crt
+cert-sync --user ca.crt >/dev/null
 { cat /etc/hosts; echo "127.0.0.1 pellatecstudio.com"; } > hosts
