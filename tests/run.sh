@@ -11,4 +11,4 @@ dotnet build ListEditor.csproj -c Release -p:Version=1.0.1 -o "$work/next" -nolo
 python3 stubs/update-host/serve.py "$work/next/ListEditor.exe" 1.0.1 --cert "$work/host/server.crt" --key "$work/host/server.key" --root "$work/site" &
 server=$!
 export LIST_UPDATE_SITE="$work/site"
-unshare -m sh -c "mount --bind '$work/host/hosts' /etc/hosts && xvfb-run -a dotnet test tests/ListEditor.Tests"
+unshare -m sh -c "mount --bind '$work/host/hosts' /etc/hosts && xvfb-run -a dotnet test tests/ListEditor.Tests --blame-hang-timeout 5m"

@@ -7,7 +7,7 @@ set -e
 out=$1
 mkdir -p "$out"
 cd "$out"
-openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=List test CA" -keyout ca.key -out ca.crt 2>/dev/null
+openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=List test CA $(date +%s%N)" -keyout ca.key -out ca.crt 2>/dev/null
 openssl req -newkey rsa:2048 -nodes -subj "/CN=pellatecstudio.com" -keyout server.key -out server.csr 2>/dev/null
 printf 'subjectAltName=DNS:pellatecstudio.com\n' > san.ext
 openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 30 -extfile san.ext -out server.crt 2>/dev/null

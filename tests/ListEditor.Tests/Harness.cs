@@ -20,6 +20,8 @@ namespace ListEditor.Tests {
         public readonly List<string> Messages = new List<string>();
         public Func<Form, DialogResult> Answer = dialog => DialogResult.OK;
         public MainForm Form;
+        Form answered;
+        int tries;
         readonly System.Windows.Forms.Timer watcher = new System.Windows.Forms.Timer { Interval = 40 };
 
         /// <summary>
@@ -35,8 +37,13 @@ namespace ListEditor.Tests {
             watcher.Tick += delegate {
                 Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Form && f.Visible && f.Modal);
                 if (dialog != null && dialog.DialogResult == DialogResult.None) {
-                    Messages.Add(dialog.Text + "\n" + string.Join("\n", Texts(dialog)));
-                    dialog.DialogResult = Answer(dialog);
+                    string text = dialog.Text + "\n" + string.Join("\n", Texts(dialog));
+                    if (Messages.LastOrDefault() != text || dialog != answered) Messages.Add(text);
+                    tries = dialog == answered ? tries + 1 : 0;
+                    answered = dialog;
+                    // A dialog still open after a hundred answers fails the test instead of hanging it.
+                    if (tries > 100) { Errors.Add(new TimeoutException("Dialog left open: " + text)); dialog.DialogResult = DialogResult.Cancel; return; }
+                    try { dialog.DialogResult = Answer(dialog); } catch (Exception e) { Errors.Add(e); dialog.DialogResult = DialogResult.Cancel; }
                 }
             };
             watcher.Start();

@@ -23,15 +23,18 @@ namespace ListEditor.Tests {
                 h.Click("Файл", "Предварительный просмотр…");
                 h.Answer = dialog => {
                     ComboBox[] boxes = dialog.Controls.OfType<ComboBox>().ToArray();
-                    Assert.NotEmpty(boxes[0].Items);
+                    Button apply = dialog.Controls.OfType<Button>().Single(b => b.Text == "Применить");
+                    // A click is taken only once the dialog can take focus.
+                    if (!apply.CanSelect) return DialogResult.None;
+                    boxes[0].SelectedItem = boxes[0].Items.Cast<PaperSize>().First(p => p.PaperName == "A4");
                     boxes[1].SelectedIndex = 1;
-                    dialog.Controls.OfType<Button>().Single(b => b.Text == "Применить").PerformClick();
+                    apply.PerformClick();
                     return DialogResult.OK;
                 };
                 h.Click("Файл", "Параметры страницы…");
                 h.Answer = dialog => { landscape = Pages(dialog); return DialogResult.Cancel; };
                 h.Click("Файл", "Предварительный просмотр…");
-                Assert.InRange(portrait, 2, landscape - 1);
+                Assert.True(portrait > 1 && landscape > portrait, portrait + " " + landscape);
             }
         }
 
@@ -44,8 +47,10 @@ namespace ListEditor.Tests {
                 h.Answer = dialog => {
                     if (dialog is DarkPrintChoice) { Assert.Equal("PDF", ((DarkPrintChoice)dialog).PrinterName); return DialogResult.OK; }
                     // Mono's save dialog: its second combo box holds the file name.
+                    Button save = Harness.Find<Button>(dialog, b => b.Text == "Save");
+                    if (!save.CanSelect) return DialogResult.None;
                     Harness.Find<ComboBox>(dialog, c => c.Text.EndsWith(".pdf")).Text = pdf;
-                    Harness.Find<Button>(dialog, b => b.Text == "Save").PerformClick();
+                    save.PerformClick();
                     return DialogResult.OK;
                 };
                 h.Click("Файл", "Печать…");
