@@ -64,14 +64,14 @@ public static class Art{
 public sealed class DocumentTabs:TabControl{
  public DocumentTabs(){DrawMode=TabDrawMode.OwnerDrawFixed;SizeMode=TabSizeMode.Fixed;SetStyle(ControlStyles.UserPaint|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);}
  /// <summary>
- /// The whole control is painted here, so the strip behind the tabs and the page frame take the
- /// window's dark colour instead of the system's.
- /// </summary>
- /// <summary>
  /// Mono moves the focus into the control while it removes the focused page, when the selected index
  /// still points past the last tab, and its own handler would then fail; that moment is skipped.
  /// </summary>
  protected override void OnEnter(EventArgs e){if(SelectedIndex<TabCount)base.OnEnter(e);}
+ /// <summary>
+ /// The whole control is painted here, so the strip behind the tabs and the page frame take the
+ /// window's dark colour instead of the system's.
+ /// </summary>
  protected override void OnPaint(PaintEventArgs e){e.Graphics.Clear(Parent.BackColor);for(int i=0;i<TabCount;i++)OnDrawItem(new DrawItemEventArgs(e.Graphics,Font,GetTabRect(i),i,i==SelectedIndex?DrawItemState.Selected:DrawItemState.None));}
 }
 public sealed class DocumentPage:TabPage{ public DocumentPage(string title):base(title){} }
