@@ -53,7 +53,7 @@ namespace ListEditor {
     }
     public static class UpdateInstaller {
         const string Executable = "ListEditor.exe";
-        static string Hash(string file) { using (SHA256 sha = SHA256.Create()) using (FileStream stream = File.OpenRead(file)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
+        static string Hash(string file) { return BitConverter.ToString(TextFiles.Hash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant(); }
         /// <summary>
         /// Downloads the zip into a new stage folder and unpacks the editor from it. More bytes
         /// than the manifest names, fewer, or another SHA-256 fail the download and remove the

@@ -7,9 +7,10 @@ namespace ListEditor {
 public sealed class Palette{
  public Color Surface,Canvas,Fore,Muted,Accent,Border,Selected;
  /// <summary>
- /// The dark tones are the warm browns of the print preview: its canvas, sheet and inverted ink.
+ /// The warm browns of the print preview: its canvas, sheet and inverted ink. The editor is always
+ /// dark (MainForm sets Preferences.Dark), so there is no light palette.
  /// </summary>
- public static Palette Create(bool dark){return dark?new Palette(){Surface=Color.FromArgb(32,29,27),Canvas=Color.FromArgb(24,22,21),Fore=Color.FromArgb(214,206,195),Muted=Color.FromArgb(150,141,130),Accent=Color.FromArgb(226,150,84),Border=Color.FromArgb(74,67,60),Selected=Color.FromArgb(56,50,45)}:new Palette(){Surface=Color.FromArgb(243,240,235),Canvas=Color.White,Fore=Color.FromArgb(34,31,28),Muted=Color.FromArgb(110,102,94),Accent=Color.FromArgb(176,94,32),Border=Color.FromArgb(200,192,182),Selected=Color.FromArgb(226,220,211)};}
+ public static Palette Create(bool dark){return new Palette(){Surface=Color.FromArgb(32,29,27),Canvas=Color.FromArgb(24,22,21),Fore=Color.FromArgb(214,206,195),Muted=Color.FromArgb(150,141,130),Accent=Color.FromArgb(226,150,84),Border=Color.FromArgb(74,67,60),Selected=Color.FromArgb(56,50,45)};}
 }
 public class DarkForm:Form{
  public DarkForm(){Palette p=Palette.Create(true);BackColor=p.Surface;ForeColor=p.Fore;Font=new Font("Segoe UI",11f);MaximizeBox=false;MinimizeBox=false;StartPosition=FormStartPosition.CenterParent;}
