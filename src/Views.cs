@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace ListEditor {
@@ -73,7 +74,26 @@ public sealed class DocumentTabs:TabControl{
  /// The whole control is painted here, so the strip behind the tabs and the page frame take the
  /// window's dark colour instead of the system's.
  /// </summary>
- protected override void OnPaint(PaintEventArgs e){e.Graphics.Clear(Parent.BackColor);for(int i=0;i<TabCount;i++)OnDrawItem(new DrawItemEventArgs(e.Graphics,Font,GetTabRect(i),i,i==SelectedIndex?DrawItemState.Selected:DrawItemState.None));}
+ protected override void OnPaint(PaintEventArgs e){e.Graphics.Clear(Parent.BackColor);for(int i=0;i<TabCount;i++)if(!GetTabRect(i).IsEmpty)OnDrawItem(new DrawItemEventArgs(e.Graphics,Font,GetTabRect(i),i,i==SelectedIndex?DrawItemState.Selected:DrawItemState.None));if(Scrolls)ScrollArrows(e.Graphics,Palette.Create(true));}
+ /// <summary>
+ /// Mono scrolls a strip wider than the control with two 17 px buttons at its top right, which it
+ /// paints itself; they are drawn here in the window's colours.
+ /// </summary>
+ void ScrollArrows(Graphics g,Palette p){using(SolidBrush back=new SolidBrush(p.Selected))using(SolidBrush fore=new SolidBrush(p.Fore))for(int i=0;i<2;i++){int x=Width-34+17*i,d=i==0?-1:1;g.FillRectangle(back,x,1,17,17);g.FillPolygon(fore,new[]{new Point(x+8-2*d,5),new Point(x+8+3*d,9),new Point(x+8-2*d,14)});}}
+ /// <summary>
+ /// Mono keeps the places of the tabs scrolled off the strip under the first one shown, and lets the
+ /// last ones run under its scroll buttons, which are part of the control there, not a window of
+ /// their own, and scrolls a tab clicked there into view before MainForm sees the click. Only the
+ /// tabs shown whole are drawn and hit, so a click closes the tab it was made on.
+ /// </summary>
+ public new Rectangle GetTabRect(int index){Rectangle r=base.GetTabRect(index);return index<FirstShown||Scrolls&&r.Right>Width-34?Rectangle.Empty:r;}
+ static readonly PropertyInfo slider=typeof(TabControl).GetProperty("ShowSlider",BindingFlags.Instance|BindingFlags.NonPublic),sliderPosition=typeof(TabControl).GetProperty("SliderPos",BindingFlags.Instance|BindingFlags.NonPublic);
+ bool Scrolls{get{return slider!=null&&(bool)slider.GetValue(this,null);}} int FirstShown{get{return sliderPosition==null?0:(int)sliderPosition.GetValue(this,null);}}
+ /// <summary>
+ /// Mono keeps the selected index when the selected page is removed and isn't the last one, but
+ /// shows no page for it; selecting it again brings its page up.
+ /// </summary>
+ protected override void OnControlRemoved(ControlEventArgs e){base.OnControlRemoved(e);if(e.Control.Visible&&SelectedIndex>=0&&SelectedIndex<TabCount&&!SelectedTab.Visible){int index=SelectedIndex;SelectedIndex=-1;SelectedIndex=index;}}
 }
 public sealed class DocumentPage:TabPage{ public DocumentPage(string title):base(title){} }
 public class PlainTextBox:RichTextBox{

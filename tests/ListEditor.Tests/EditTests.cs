@@ -209,21 +209,48 @@ namespace ListEditor.Tests {
         internal static bool Key(Control target, Keys keys) { return (bool)target.GetType().GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, new object[] { new Message(), keys }); }
         static System.Drawing.FontFamily FontFamily() { return System.Drawing.FontFamily.Families.First(f => f.Name != "Consolas"); }
 
+        static void Mouse(DocumentTabs tabs, MouseButtons button, int x, int y) { typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tabs, new object[] { new MouseEventArgs(button, 1, x, y, 0) }); }
+
+        /// <summary>
+        /// Each way of closing the selected tab shows the next one's page; the selected tab is the
+        /// first here, so the tab control has to bring up the page that takes its place.
+        /// </summary>
         [Fact]
         public void CtrlTabSwitchesTabsAndTheCrossOrMiddleClickCloses() {
             using (Harness h = new Harness()) {
                 h.Start();
-                h.Click("Файл", "Создать");
-                h.Click("Файл", "Создать");
+                for (int i = 0; i < 3; i++) h.Click("Файл", "Создать");
                 Assert.True(Key(h.Form, Keys.Control | Keys.Tab));
-                Assert.Equal("Без имени 1", h.Form.ActiveDocument.Name);
+                Action<string> shown = name => { h.Pump(100); Assert.Equal(name, h.Form.ActiveDocument.Name); Assert.True(h.Form.ActiveDocument.Page.Visible); };
+                shown("Без имени 1");
+                h.Click("Файл", "Закрыть вкладку");
+                shown("Без имени 2");
                 DocumentTabs tabs = Harness.Find<DocumentTabs>(h.Form, t => true);
-                System.Drawing.Rectangle second = tabs.GetTabRect(1);
-                typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tabs, new object[] { new MouseEventArgs(MouseButtons.Middle, 1, second.X + 20, second.Y + 10, 0) });
-                Assert.Equal(new[] { "Без имени 1", "Без имени 3" }, h.Form.Documents.Select(d => d.Name));
                 System.Drawing.Rectangle first = tabs.GetTabRect(0);
-                typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, first.Right - 18, first.Y + first.Height / 2, 0) });
-                Assert.Equal(new[] { "Без имени 3" }, h.Form.Documents.Select(d => d.Name));
+                Mouse(tabs, MouseButtons.Middle, first.X + 20, first.Y + 10);
+                shown("Без имени 3");
+                Mouse(tabs, MouseButtons.Left, first.Right - 18, first.Y + first.Height / 2);
+                shown("Без имени 4");
+                Assert.Single(h.Form.Documents);
+            }
+        }
+
+        /// <summary>
+        /// With more tabs than the strip holds, its scroll buttons bring the first tab back, and a
+        /// click on them closes no tab.
+        /// </summary>
+        [Fact]
+        public void TheTabStripScrollsToEveryTab() {
+            using (Harness h = new Harness()) {
+                h.Start();
+                for (int i = 0; i < 11; i++) h.Click("Файл", "Создать");
+                DocumentTabs tabs = Harness.Find<DocumentTabs>(h.Form, t => true);
+                Assert.True(tabs.GetTabRect(0).IsEmpty);
+                for (int i = 0; i < 12 && tabs.GetTabRect(0).IsEmpty; i++) Mouse(tabs, MouseButtons.Left, tabs.Width - 26, 8);
+                Assert.False(tabs.GetTabRect(0).IsEmpty);
+                Mouse(tabs, MouseButtons.Left, tabs.Width - 9, 8);
+                Assert.True(tabs.GetTabRect(0).IsEmpty);
+                Assert.Equal(12, h.Form.Documents.Count());
             }
         }
     }
