@@ -100,8 +100,20 @@ public class PlainTextBox:RichTextBox{
  public PlainTextBox(){BorderStyle=BorderStyle.None;DetectUrls=false;HideSelection=false;AcceptsTab=true;}
  /// <summary>
  /// Only the clipboard's text is inserted, so formatting copied elsewhere never reaches the document.
+ /// A clipboard that Mono fails to read (it takes another program's HTML or RTF for data of its own
+ /// and can't deserialize it, or gets a large text in pieces it can't join) holds no text here.
  /// </summary>
- public void PastePlain(){if(!ReadOnly&&Clipboard.ContainsText())SelectedText=Clipboard.GetText();}
+ public void PastePlain(){if(ReadOnly)return;string text=null;try{if(Clipboard.ContainsText())text=Clipboard.GetText();}catch(Exception){}if(text!=null)SelectedText=text;}
+ /// <summary>
+ /// Mono's RichTextBox counts each selected line break twice here, while Text, SelectionStart and
+ /// Select count it once; the selected text's own length is the count in the text's characters.
+ /// </summary>
+ public new int SelectionLength{get{return SelectedText.Length;}set{base.SelectionLength=value;}}
+ /// <summary>
+ /// Mono's Select carries the old selection's length into the new start and then may select nothing
+ /// (after "\n" was selected, Select(1,2) on "a\na" is empty); the selection is cleared first.
+ /// </summary>
+ public new void Select(int start,int length){base.SelectionLength=0;base.Select(start,length);}
  protected override bool ProcessCmdKey(ref Message msg,Keys keyData){if(keyData==(Keys.Control|Keys.V)||keyData==(Keys.Shift|Keys.Insert)){PastePlain();return true;}return base.ProcessCmdKey(ref msg,keyData);}
 }
 public sealed class EditorSurface:Panel{

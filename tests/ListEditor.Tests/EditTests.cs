@@ -163,6 +163,33 @@ namespace ListEditor.Tests {
             }
         }
 
+        /// <summary>
+        /// Under Mono a selection across a line break is counted in the text's own characters too.
+        /// </summary>
+        [Fact]
+        public void SelectionsAcrossLinesDuplicateFindAndReplaceWhole() {
+            using (Harness h = new Harness()) {
+                h.Start();
+                h.Editor.Text = "abc\ndef";
+                h.Editor.Select(2, 3);
+                h.Click("Правка", "Дублировать строку / выделение");
+                Assert.Equal("abc\ndc\ndef", h.Editor.Text);
+                h.Editor.Text = "a\na\na\nend";
+                h.Click("Поиск", "Заменить…");
+                FindBar bar = Bar(h);
+                bar.RegexMode.Checked = true;
+                bar.Query.Text = @"a\n";
+                foreach (int start in new[] { 0, 2, 4, 0 }) {
+                    FindButton(h, "Следующее совпадение").PerformClick();
+                    Assert.Equal(start, h.Editor.SelectionStart);
+                    Assert.Equal(2, h.Editor.SelectionLength);
+                }
+                bar.Replacement.Text = "-";
+                FindButton(h, "Заменить найденное").PerformClick();
+                Assert.Equal("-a\na\nend", h.Editor.Text);
+            }
+        }
+
         [Fact]
         public void GoToLine() {
             using (Harness h = new Harness()) {
