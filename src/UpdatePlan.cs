@@ -105,11 +105,13 @@ namespace ListEditor {
         /// <summary>
         /// Runs in the worker. Once the editor has exited, and only if it wrote "go", the new exe
         /// replaces the installed one when both still have the hashes in the plan; the editor is
-        /// started again with its files either way, and the stage is removed.
+        /// started again with its files either way, and the stage is removed. A folder without a
+        /// readable plan is no stage: it is left as it is and nothing is installed or started.
         /// </summary>
         public static void Apply(string stage) {
+            UpdatePlan plan;
+            try { plan = new Web.JavaScriptSerializer().Deserialize<UpdatePlan>(File.ReadAllText(Path.Combine(stage, "plan.json"))); } catch { return; }
             try {
-                UpdatePlan plan = new Web.JavaScriptSerializer().Deserialize<UpdatePlan>(File.ReadAllText(Path.Combine(stage, "plan.json")));
                 // Polled, since Mono's WaitForExit returns at once for a process it didn't start.
                 try { using (Process parent = Process.GetProcessById(plan.Parent)) while (!parent.HasExited) Thread.Sleep(200); } catch (ArgumentException) { }
                 if (!File.Exists(Path.Combine(stage, "go"))) return;

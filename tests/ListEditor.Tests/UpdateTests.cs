@@ -47,13 +47,15 @@ namespace ListEditor.Tests {
 
         /// <summary>
         /// The worker's side of an install: scripts stand in for the installed and the new editor, and
-        /// the installed one, once started again, writes the files it was given beside itself.
+        /// the installed one, once started again, writes the files it was given beside itself. A
+        /// folder without a plan is no stage: it keeps its files.
         /// </summary>
         [Theory]
-        [InlineData(true, true, "new", "a.txt b c.txt")]
-        [InlineData(false, true, "old", null)]
-        [InlineData(true, false, "old", "a.txt b c.txt")]
-        public void ApplyInstallsOnlyAfterGoAndWhileTheInstalledExeIsUnchanged(bool go, bool unchanged, string installed, string restartedWith) {
+        [InlineData(true, true, true, "new", "a.txt b c.txt")]
+        [InlineData(true, false, true, "old", null)]
+        [InlineData(true, true, false, "old", "a.txt b c.txt")]
+        [InlineData(false, true, true, "old", null)]
+        public void ApplyInstallsOnlyAfterGoAndWhileTheInstalledExeIsUnchanged(bool planned, bool go, bool unchanged, string installed, string restartedWith) {
             string root = Path.Combine(Path.GetTempPath(), "list-apply-" + Guid.NewGuid().ToString("N")), stage = Path.Combine(root, "stage");
             Directory.CreateDirectory(stage);
             try {
@@ -64,11 +66,11 @@ namespace ListEditor.Tests {
                 int parent;
                 using (Process ended = Process.Start("true")) { ended.WaitForExit(); parent = ended.Id; }
                 UpdatePlan plan = new UpdatePlan { Parent = parent, Target = target, OriginalHash = original, NewHash = Hash(update), Version = "1.0.1", OpenFiles = new[] { "a.txt", "b c.txt" } };
-                File.WriteAllText(Path.Combine(stage, "plan.json"), new JavaScriptSerializer().Serialize(plan));
+                if (planned) File.WriteAllText(Path.Combine(stage, "plan.json"), new JavaScriptSerializer().Serialize(plan));
                 if (go) File.WriteAllText(Path.Combine(stage, "go"), "install");
                 UpdateInstaller.Apply(stage);
                 Assert.Contains("# " + installed, File.ReadAllText(target));
-                Assert.False(Directory.Exists(stage));
+                Assert.Equal(!planned, File.Exists(Path.Combine(stage, "go")));
                 string restarted = Path.Combine(root, "restarted");
                 for (int i = 0; i < 50 && restartedWith != null && !File.Exists(restarted); i++) Thread.Sleep(100);
                 Thread.Sleep(200);
