@@ -92,9 +92,9 @@ public sealed class DarkPageSetup:DarkForm{
  /// Only a clone is edited, so cancelling leaves the caller's settings unchanged.
  /// </summary>
  public PageSettings Settings; public DarkPageSetup(PageSettings settings){Settings=(PageSettings)settings.Clone();Text="Параметры страницы — Лист";ClientSize=new Size(560,410);FormBorderStyle=FormBorderStyle.FixedDialog;
-  // The paper size is matched by RawKind, and the last match wins. If nothing matches, no item is
-  // selected and confirming keeps the current paper size.
-  ComboBox paper=new ComboBox(){DropDownStyle=ComboBoxStyle.DropDownList,Location=new Point(220,30),Width=310};foreach(PaperSize size in Settings.PrinterSettings.PaperSizes)paper.Items.Add(size);paper.DisplayMember="PaperName";for(int i=0;i<paper.Items.Count;i++)if(((PaperSize)paper.Items[i]).RawKind==settings.PaperSize.RawKind)paper.SelectedIndex=i;
+  // The paper size is matched by name, since Mono lists every printer paper with RawKind 0. If
+  // nothing matches, no item is selected and confirming keeps the current paper size.
+  ComboBox paper=new ComboBox(){DropDownStyle=ComboBoxStyle.DropDownList,Location=new Point(220,30),Width=310};foreach(PaperSize size in Settings.PrinterSettings.PaperSizes)paper.Items.Add(size);paper.DisplayMember="PaperName";for(int i=0;i<paper.Items.Count;i++)if(((PaperSize)paper.Items[i]).PaperName==settings.PaperSize.PaperName)paper.SelectedIndex=i;
   ComboBox direction=new ComboBox(){DropDownStyle=ComboBoxStyle.DropDownList,Location=new Point(220,82),Width=310};direction.Items.AddRange(new object[]{"Книжная","Альбомная"});direction.SelectedIndex=settings.Landscape?1:0;
   Controls.Add(new Label(){Text="Размер бумаги",AutoSize=true,Location=new Point(24,35)});Controls.Add(new Label(){Text="Ориентация",AutoSize=true,Location=new Point(24,87)});Controls.Add(paper);Controls.Add(direction);
   NumericUpDown[] fields=new NumericUpDown[4];int[] values=new[]{settings.Margins.Left,settings.Margins.Right,settings.Margins.Top,settings.Margins.Bottom};string[] names=new[]{"Поле слева, мм","Справа, мм","Сверху, мм","Снизу, мм"};
@@ -102,9 +102,9 @@ public sealed class DarkPageSetup:DarkForm{
   // mm). The value is clamped to 5–90 because NumericUpDown rejects values outside its range.
   for(int i=0;i<4;i++){Controls.Add(new Label(){Text=names[i],AutoSize=true,Location=new Point(24,149+44*i)});fields[i]=new NumericUpDown(){Minimum=5,Maximum=90,DecimalPlaces=1,Value=Math.Max(5,Math.Min(90,values[i]*.254M)),Location=new Point(220,144+44*i),Width=140};Controls.Add(fields[i]);}
   Button confirm=Button("Применить",DialogResult.OK);confirm.Location=new Point(390,342);Button cancel=Button("Отмена",DialogResult.Cancel);cancel.Location=new Point(236,342);
-  // Converting back truncates, so 10.0 mm becomes 39.37, which is stored as 39, and values can
-  // drift down by up to one hundredth of an inch.
-  confirm.Click+=(sender,e)=>{if(paper.SelectedItem!=null)Settings.PaperSize=(PaperSize)paper.SelectedItem;Settings.Landscape=direction.SelectedIndex==1;Settings.Margins=new Margins((int)(fields[0].Value/.254M),(int)(fields[1].Value/.254M),(int)(fields[2].Value/.254M),(int)(fields[3].Value/.254M));};Controls.Add(confirm);Controls.Add(cancel);AcceptButton=confirm;CancelButton=cancel;Style(this);
+  // Converting back rounds to the nearest hundredth of an inch (20 mm → 78.74 → 79, shown as
+  // 20.1 mm), so confirming again without a change keeps the margin.
+  confirm.Click+=(sender,e)=>{if(paper.SelectedItem!=null)Settings.PaperSize=(PaperSize)paper.SelectedItem;Settings.Landscape=direction.SelectedIndex==1;Settings.Margins=new Margins((int)Math.Round(fields[0].Value/.254M),(int)Math.Round(fields[1].Value/.254M),(int)Math.Round(fields[2].Value/.254M),(int)Math.Round(fields[3].Value/.254M));};Controls.Add(confirm);Controls.Add(cancel);AcceptButton=confirm;CancelButton=cancel;Style(this);
  }
 }
 public sealed class DarkPrintChoice:DarkForm{

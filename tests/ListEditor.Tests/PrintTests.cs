@@ -38,6 +38,35 @@ namespace ListEditor.Tests {
             }
         }
 
+        /// <summary>
+        /// A margin comes back as the hundredth of an inch nearest to what was typed and the paper
+        /// as chosen, and confirming them again changes neither.
+        /// </summary>
+        [Fact]
+        public void PageSetupKeepsPaperAndMarginsAcrossConfirms() {
+            using (Harness h = new Harness()) {
+                h.Start();
+                string[] shown = null;
+                decimal[] typed = { 10M, 12.5M, 20M, 20M };
+                h.Answer = dialog => {
+                    Button apply = dialog.Controls.OfType<Button>().Single(b => b.Text == "Применить");
+                    if (!apply.CanSelect) return DialogResult.None;
+                    ComboBox paper = dialog.Controls.OfType<ComboBox>().First();
+                    NumericUpDown[] fields = dialog.Controls.OfType<NumericUpDown>().ToArray();
+                    shown = new[] { ((PaperSize)paper.SelectedItem).PaperName }.Concat(fields.Select(f => Math.Round(f.Value, 1).ToString(System.Globalization.CultureInfo.InvariantCulture))).ToArray();
+                    if (typed != null) { paper.SelectedItem = paper.Items.Cast<PaperSize>().First(p => p.PaperName == "A5"); for (int i = 0; i < 4; i++) fields[i].Value = typed[i]; typed = null; }
+                    apply.PerformClick();
+                    return DialogResult.OK;
+                };
+                h.Click("Файл", "Параметры страницы…");
+                Assert.Equal("A4", shown[0]);
+                for (int round = 0; round < 3; round++) {
+                    h.Click("Файл", "Параметры страницы…");
+                    Assert.Equal(new[] { "A5", "9.9", "12.4", "20.1", "20.1" }, shown);
+                }
+            }
+        }
+
         [Fact]
         public void PrintsToAPdfFileNamedFirst() {
             using (Harness h = new Harness()) {
