@@ -74,7 +74,7 @@ public sealed class DocumentTabs:TabControl{
  /// The whole control is painted here, so the strip behind the tabs and the page frame take the
  /// window's dark colour instead of the system's.
  /// </summary>
- protected override void OnPaint(PaintEventArgs e){e.Graphics.Clear(Parent.BackColor);for(int i=0;i<TabCount;i++)if(!GetTabRect(i).IsEmpty)OnDrawItem(new DrawItemEventArgs(e.Graphics,Font,GetTabRect(i),i,i==SelectedIndex?DrawItemState.Selected:DrawItemState.None));if(Scrolls)ScrollArrows(e.Graphics,Palette.Create(true));}
+ protected override void OnPaint(PaintEventArgs e){e.Graphics.Clear(Parent.BackColor);for(int i=0;i<TabCount;i++){Rectangle r=GetTabRect(i);if(!r.IsEmpty)OnDrawItem(new DrawItemEventArgs(e.Graphics,Font,r,i,i==SelectedIndex?DrawItemState.Selected:DrawItemState.None));}if(Scrolls)ScrollArrows(e.Graphics,Palette.Create(true));}
  /// <summary>
  /// Mono scrolls a strip wider than the control with two 17 px buttons at its top right, which it
  /// paints itself; they are drawn here in the window's colours.
