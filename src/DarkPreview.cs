@@ -25,18 +25,19 @@ namespace ListEditor {
             canvas=new PreviewCanvas{Dock=DockStyle.Fill};Controls.Add(canvas);Controls.Add(top);CancelButton=close;RefreshPage();
         }
         /// <summary>
-        /// With no pages, Page stays null and the canvas paints only its background.
+        /// With no pages, Page stays null, the canvas paints only its background and the count reads
+        /// 0 / 0.
         /// </summary>
-        void RefreshPage(){if(pages.Length>0)canvas.Page=pages[current].Image;number.Text=(current+1)+" / "+pages.Length;canvas.Invalidate();}
+        void RefreshPage(){if(pages.Length>0)canvas.Page=pages[current].Image;number.Text=Math.Min(current+1,pages.Length)+" / "+pages.Length;canvas.Invalidate();}
         protected override void Dispose(bool disposing){if(disposing)foreach(var page in pages)page.Image.Dispose();base.Dispose(disposing);}
 
         sealed class PreviewCanvas:Control {
             public Image Page;
             /// <summary>
-            /// Double buffering stops flicker on resize, since every paint clears the whole control
-            /// first.
+            /// A resize repaints the whole control, since the page is scaled and centred to it;
+            /// double buffering stops the flicker, as every paint clears the whole control first.
             /// </summary>
-            public PreviewCanvas(){DoubleBuffered=true;}
+            public PreviewCanvas(){DoubleBuffered=true;ResizeRedraw=true;}
             protected override void OnPaint(PaintEventArgs e){
                 e.Graphics.Clear(Color.FromArgb(24,22,21));
                 if(Page==null)return;

@@ -1112,7 +1112,7 @@ namespace ListEditor
                     availableRelease = result.Release;
                     updateNotice.Text = "Доступна версия " + UpdateService.NormalizeVersion(availableRelease.version).ToString(3);
                     updateNotice.ForeColor = Palette.Create(true).Accent;
-                    updateNotice.Font = new Font(Font, FontStyle.Bold);
+                    if (!updateNotice.Font.Bold) updateNotice.Font = new Font(Font, FontStyle.Bold);
                     updateNotice.Visible = true;
                     if (manual) ShowRelease();
                 }

@@ -19,8 +19,17 @@ namespace ListEditor.Tests {
                 h.Start();
                 h.Editor.Text = string.Join("\n", Enumerable.Range(1, 120).Select(i => "Строка " + i));
                 int portrait = 0, landscape = 0;
-                h.Answer = dialog => { portrait = Pages(dialog); return DialogResult.Cancel; };
+                bool repainted = false;
+                h.Answer = dialog => {
+                    portrait = Pages(dialog);
+                    // A smaller window repaints the page, scaled and centred anew.
+                    Control canvas = dialog.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Fill);
+                    canvas.Invalidated += delegate { repainted = true; };
+                    dialog.Size = new System.Drawing.Size(820, 580);
+                    return DialogResult.Cancel;
+                };
                 h.Click("Файл", "Предварительный просмотр…");
+                Assert.True(repainted);
                 h.Answer = dialog => {
                     ComboBox[] boxes = dialog.Controls.OfType<ComboBox>().ToArray();
                     Button apply = dialog.Controls.OfType<Button>().Single(b => b.Text == "Применить");
