@@ -405,9 +405,8 @@ namespace ListEditor
             // The list is copied so the "clear" item can empty Recent while this menu exists.
             foreach (string item in preferences.Recent.ToArray())
             {
-                string captured = item;
                 ToolStripMenuItem entry = new ToolStripMenuItem(Path.GetFileName(item)) { ToolTipText = item };
-                entry.Click += delegate { OpenPath(captured, null); };
+                entry.Click += delegate { OpenPath(item, null); };
                 recentMenu.DropDownItems.Add(entry);
             }
             if (preferences.Recent.Count == 0) recentMenu.DropDownItems.Add(new ToolStripMenuItem("Пока нет файлов") { Enabled = false });
@@ -555,8 +554,7 @@ namespace ListEditor
             ToolStripMenuItem reloadAs = new ToolStripMenuItem("Перечитать в кодировке");
             foreach (string encoding in TextFiles.Encodings)
             {
-                string name = encoding;
-                Add(reloadAs, name, Keys.None, () => ReloadInEncoding(name));
+                Add(reloadAs, encoding, Keys.None, () => ReloadInEncoding(encoding));
             }
             file.DropDownItems.Add(reloadAs);
             file.DropDownItems.Add(new ToolStripSeparator());
@@ -678,25 +676,22 @@ namespace ListEditor
             encodingStatus.ToolTipText = "Кодировка при сохранении. Перечитать файл: Файл → Перечитать в кодировке";
             foreach (string encoding in TextFiles.Encodings)
             {
-                string name = encoding;
-                encodingStatus.DropDownItems.Add(name, null, delegate
+                encodingStatus.DropDownItems.Add(encoding, null, delegate
                 {
-                    if (ActiveDocument != null) { ActiveDocument.EncodingName = name; MarkChanged(ActiveDocument); }
+                    if (ActiveDocument != null) { ActiveDocument.EncodingName = encoding; MarkChanged(ActiveDocument); }
                 });
             }
             foreach (string newLine in new[] { "CRLF", "LF", "CR" })
             {
-                string name = newLine;
-                newlineStatus.DropDownItems.Add(name, null, delegate
+                newlineStatus.DropDownItems.Add(newLine, null, delegate
                 {
-                    if (ActiveDocument != null) { ActiveDocument.NewLine = name; MarkChanged(ActiveDocument); }
+                    if (ActiveDocument != null) { ActiveDocument.NewLine = newLine; MarkChanged(ActiveDocument); }
                 });
             }
             newlineStatus.ToolTipText = "Окончания строк при сохранении";
             foreach (int percent in new[] { 50, 75, 100, 125, 150, 175, 200, 250, 300 })
             {
-                int amount = percent;
-                zoomStatus.DropDownItems.Add(amount + "%", null, delegate { SetZoom(amount / 100f); });
+                zoomStatus.DropDownItems.Add(percent + "%", null, delegate { SetZoom(percent / 100f); });
             }
         }
 

@@ -79,7 +79,7 @@ namespace ListEditor {
             // The cached payload goes through the same validation again. If it is corrupt or now
             // rejected, the cache is treated as empty (null).
             try { if (state.payload != null) cached = Parse(state.payload); } catch { }
-            DateTime moment = now(); DateTime utc = moment.ToUniversalTime(), last;
+            DateTime utc = now().ToUniversalTime(), last;
             // A last attempt timestamp in the future fails the non-negative check, so a clock set
             // back still triggers a fresh check. Otherwise a non-forced call within one day
             // returns the cached release without any network request.
