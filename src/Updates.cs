@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -9,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace ListEditor {
@@ -168,22 +170,22 @@ namespace ListEditor {
     }
     public sealed class IntegrationDialog : DarkForm {
         public IntegrationDialog() {
-            Text = "Лист и Windows"; AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F); AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi; AutoSize = true; AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink; MinimumSize = new System.Drawing.Size(660, 0); FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog; ShowInTaskbar = false; ShowIcon = false;
-            System.Windows.Forms.FlowLayoutPanel stack = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, Padding = new System.Windows.Forms.Padding(24), FlowDirection = System.Windows.Forms.FlowDirection.TopDown, WrapContents = false, AutoScroll = false };
+            Text = "Лист и Windows"; AutoScaleDimensions = new SizeF(96F, 96F); AutoScaleMode = AutoScaleMode.Dpi; AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink; MinimumSize = new Size(660, 0); FormBorderStyle = FormBorderStyle.FixedDialog; ShowInTaskbar = false; ShowIcon = false;
+            FlowLayoutPanel stack = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(24), FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = false };
             Controls.Add(stack);
-            stack.Controls.Add(new System.Windows.Forms.Label { Text = "Текстовые файлы — в Листе", Font = new System.Drawing.Font("Segoe UI Semibold", 20F), AutoSize = true, Margin = new System.Windows.Forms.Padding(0, 0, 0, 12) });
-            stack.Controls.Add(new System.Windows.Forms.Label { Text = "Сначала поместите редактор в постоянную папку.\nПосле переноса повторите настройку, чтобы обновить путь.", AutoSize = true, MaximumSize = new System.Drawing.Size(600, 0), Margin = new System.Windows.Forms.Padding(0, 0, 0, 18) });
+            stack.Controls.Add(new Label { Text = "Текстовые файлы — в Листе", Font = new Font("Segoe UI Semibold", 20F), AutoSize = true, Margin = new Padding(0, 0, 0, 12) });
+            stack.Controls.Add(new Label { Text = "Сначала поместите редактор в постоянную папку.\nПосле переноса повторите настройку, чтобы обновить путь.", AutoSize = true, MaximumSize = new Size(600, 0), Margin = new Padding(0, 0, 0, 18) });
             // The current executable path is recorded, so moving the program requires running this
             // again.
-            AddAction(stack, "Выбрать приложением по умолчанию", delegate { WindowsIntegration.Register(Microsoft.Win32.Registry.CurrentUser, System.Windows.Forms.Application.ExecutablePath); WindowsIntegration.Notify(); WindowsIntegration.OpenDefaults(); });
-            stack.Controls.Add(new System.Windows.Forms.Label { Text = "В настройках Windows выберите Лист для .txt и других нужных типов файлов.", AutoSize = true, MaximumSize = new System.Drawing.Size(600, 0), Margin = new System.Windows.Forms.Padding(0, 5, 0, 16) });
+            AddAction(stack, "Выбрать приложением по умолчанию", delegate { WindowsIntegration.Register(Registry.CurrentUser, Application.ExecutablePath); WindowsIntegration.Notify(); WindowsIntegration.OpenDefaults(); });
+            stack.Controls.Add(new Label { Text = "В настройках Windows выберите Лист для .txt и других нужных типов файлов.", AutoSize = true, MaximumSize = new Size(600, 0), Margin = new Padding(0, 5, 0, 16) });
             // Registration runs first so the ProgId exists before the ShellNew entry is added.
-            AddAction(stack, "Добавить TXT в меню «Создать»", delegate { WindowsIntegration.Register(Microsoft.Win32.Registry.CurrentUser, System.Windows.Forms.Application.ExecutablePath); WindowsIntegration.EnsureNewTextFile(Microsoft.Win32.Registry.CurrentUser); WindowsIntegration.Notify(); DarkMessage.Show(this, "Готово. В Проводнике нажмите правой кнопкой мыши → Создать → Текстовый документ.\n\nЭто обычный .txt. Чтобы он открывался в Листе, выберите Лист приложением по умолчанию. Если пункт пока не появился, закройте и снова откройте окно Проводника.", "Лист и Windows"); });
-            AddAction(stack, "Убрать интеграцию с Windows", delegate { if (DarkMessage.Show(this, "Убрать регистрацию Листа и добавленный им пункт создания TXT?\n\nДокументы и настройки редактора сохранятся. Если Лист выбран по умолчанию, Windows может предложить выбрать другую программу.", "Лист", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return; WindowsIntegration.Remove(Microsoft.Win32.Registry.CurrentUser); WindowsIntegration.Notify(); DarkMessage.Show(this, "Регистрация Листа удалена. Документы не изменены.", "Лист"); });
-            System.Windows.Forms.Button close = Button("Закрыть", System.Windows.Forms.DialogResult.Cancel); stack.Controls.Add(close); CancelButton = close;
+            AddAction(stack, "Добавить TXT в меню «Создать»", delegate { WindowsIntegration.Register(Registry.CurrentUser, Application.ExecutablePath); WindowsIntegration.EnsureNewTextFile(Registry.CurrentUser); WindowsIntegration.Notify(); DarkMessage.Show(this, "Готово. В Проводнике нажмите правой кнопкой мыши → Создать → Текстовый документ.\n\nЭто обычный .txt. Чтобы он открывался в Листе, выберите Лист приложением по умолчанию. Если пункт пока не появился, закройте и снова откройте окно Проводника.", "Лист и Windows"); });
+            AddAction(stack, "Убрать интеграцию с Windows", delegate { if (DarkMessage.Show(this, "Убрать регистрацию Листа и добавленный им пункт создания TXT?\n\nДокументы и настройки редактора сохранятся. Если Лист выбран по умолчанию, Windows может предложить выбрать другую программу.", "Лист", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return; WindowsIntegration.Remove(Registry.CurrentUser); WindowsIntegration.Notify(); DarkMessage.Show(this, "Регистрация Листа удалена. Документы не изменены.", "Лист"); });
+            Button close = Button("Закрыть", DialogResult.Cancel); stack.Controls.Add(close); CancelButton = close;
         }
-        void AddAction(System.Windows.Forms.FlowLayoutPanel panel, string text, Action action) {
-            System.Windows.Forms.Button button = Button(text, System.Windows.Forms.DialogResult.None); button.Width = 590; button.Height = 44; button.Margin = new System.Windows.Forms.Padding(0, 4, 0, 4);
+        void AddAction(FlowLayoutPanel panel, string text, Action action) {
+            Button button = Button(text, DialogResult.None); button.Width = 590; button.Height = 44; button.Margin = new Padding(0, 4, 0, 4);
             // Any exception, including registry access errors, is shown to the user instead of
             // propagating.
             button.Click += delegate { try { action(); } catch (Exception exception) { DarkMessage.Show(this, "Не удалось завершить настройку.\n\n" + exception.Message, "Лист"); } }; panel.Controls.Add(button);
