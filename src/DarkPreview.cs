@@ -39,7 +39,7 @@ namespace ListEditor {
             /// </summary>
             public PreviewCanvas(){DoubleBuffered=true;ResizeRedraw=true;}
             protected override void OnPaint(PaintEventArgs e){
-                e.Graphics.Clear(Color.FromArgb(24,22,21));
+                e.Graphics.Clear(Palette.Create(true).Canvas);
                 if(Page==null)return;
                 // Fits the page with 25px on each side and 17px above and below. Example: a
                 // 1000x800 canvas and an 850x1100 page give zoom min(950/850, 766/1100) ≈ 0.696,
