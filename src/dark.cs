@@ -22,6 +22,8 @@ public sealed class FindBar : UserControl{
  Query.KeyDown+=(sender,e)=>{if(e.KeyCode==Keys.Return){if(FindRequested!=null)FindRequested(e.Shift);e.SuppressKeyPress=true;}if(e.KeyCode==Keys.Escape){if(CloseRequested!=null)CloseRequested();e.SuppressKeyPress=true;}}; Replacement.KeyDown+=(sender,e)=>{if(e.KeyCode==Keys.Return){if(ReplaceRequested!=null)ReplaceRequested(false);e.SuppressKeyPress=true;}if(e.KeyCode==Keys.Escape){if(CloseRequested!=null)CloseRequested();e.SuppressKeyPress=true;}}; Query.TextChanged+=(sender,e)=>{Result.Text="";}; ToolTip tips=new ToolTip();tips.SetToolTip(MatchCase,"Учитывать регистр букв");tips.SetToolTip(WholeWord,"Только слово целиком");tips.SetToolTip(RegexMode,"Регулярные выражения .NET; в замене: $1, $2, ${имя}");}
  static Button Button(string text,string description,Action click,int width){Button button=new Button(){Text=text,AccessibleName=description,Width=width,Height=36,FlatStyle=FlatStyle.Flat,Margin=new Padding(3,1,3,1)};button.Click+=(sender,e)=>click();return button;}
  public void Apply(Palette palette){BackColor=palette.Surface;ForeColor=palette.Fore;ApplyChildren(this,palette);}
+ // Mono runs the menu shortcuts here, before the form's ProcessCmdKey; these editing keys stay with the focused box.
+ protected override bool ProcessCmdKey(ref Message msg,Keys keyData){if(keyData==(Keys.Control|Keys.A)||keyData==(Keys.Control|Keys.C)||keyData==(Keys.Control|Keys.V)||keyData==(Keys.Control|Keys.X)||keyData==(Keys.Control|Keys.Z))return false;return base.ProcessCmdKey(ref msg,keyData);}
  /// <summary>
  /// This recurses into nested controls. Text boxes take the canvas colour and everything else takes
  /// the surface colour.

@@ -108,6 +108,8 @@ namespace ListEditor.Tests {
                 Assert.Equal("По кругу · Найдено", bar.Result.Text);
                 FindButton(h, "Предыдущее совпадение").PerformClick();
                 Assert.Equal(16, h.Editor.SelectionStart);
+                Assert.False(ViewTests.Key(bar.Query, Keys.Control | Keys.A));
+                Assert.Equal(3, h.Editor.SelectionLength);
                 bar.Query.Text = "собака";
                 h.Click("Поиск", "Найти далее");
                 Assert.Equal("Не найдено", bar.Result.Text);
@@ -233,7 +235,7 @@ namespace ListEditor.Tests {
             }
         }
 
-        internal static bool Key(Control target, Keys keys) { return (bool)target.GetType().GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, new object[] { new Message(), keys }); }
+        internal static bool Key(Control target, Keys keys) { return (bool)target.GetType().GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, new object[] { Message.Create(target.Handle, 0, IntPtr.Zero, IntPtr.Zero), keys }); }
         static System.Drawing.FontFamily FontFamily() { return System.Drawing.FontFamily.Families.First(f => f.Name != "Consolas"); }
 
         static void Mouse(DocumentTabs tabs, MouseButtons button, int x, int y) { typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tabs, new object[] { new MouseEventArgs(button, 1, x, y, 0) }); }
